@@ -37,7 +37,7 @@ namespace SollaBex
         public const int ResponseTimeout = 6000;    // all responses
         public const int disconnectTimeout = 3000;  // all responses
 
-        criticalAction ble_criticalAction = criticalAction.none;
+        CriticalAction ble_criticalAction = CriticalAction.None;
         
         #region Dongle serial port
         //recursive lock used to wait as long as there is data to read on port
@@ -107,7 +107,7 @@ namespace SollaBex
         System.Timers.Timer separateThreadTimer;
 
         // BLE firmware version
-        fwVersion firmwareVersionCheck = fwVersion.undefined;
+        FirmwareVersion firmwareVersionCheck = FirmwareVersion.Undefined;
         bool versionOK = true;
         bool officialDongle = true;
 
@@ -143,10 +143,10 @@ namespace SollaBex
         public event EventHandler configuringPortFailed;
         public event EventHandler TDT_selfIdentified;
         public event EventHandler askingInstrumentID_timeout;
-        public event EventHandler<BT_addressToConnect> metrologyServiceFound;
+        public event EventHandler<BtAddressToConnect> metrologyServiceFound;
 
         //evenement nouvelle valeur recue
-        public event EventHandler<newValueEventArgs> newValue;
+        public event EventHandler<NewValueEventArgs> newValue;
 
         AutoResetEvent disconnectEventReceived = new AutoResetEvent(false);
 
@@ -172,7 +172,7 @@ namespace SollaBex
             connectionParametersChanged?.Invoke(this, e);
         }
 
-        protected virtual void OnnewValue(newValueEventArgs e)
+        protected virtual void OnnewValue(NewValueEventArgs e)
         {
             newValue?.Invoke(this, e);
         }
@@ -212,7 +212,7 @@ namespace SollaBex
             TDT_selfIdentified?.Invoke(this, e);
         }
 
-        protected virtual void OnmetrologyServiceFound(BT_addressToConnect e)
+        protected virtual void OnmetrologyServiceFound(BtAddressToConnect e)
         {
             metrologyServiceFound?.Invoke(this, e);
         }
@@ -279,7 +279,7 @@ namespace SollaBex
 
 
         #region Callbacks
-        public void setCriticalAction(criticalAction ca)
+        public void setCriticalAction(CriticalAction ca)
         {
             ble_criticalAction = ca;
         }
@@ -410,16 +410,16 @@ namespace SollaBex
         {
             switch (ble_criticalAction)
             {
-                case criticalAction.testDongle:
+                case CriticalAction.TestDongle:
                     OntestingDongleFailed(new EventArgs());
                     break;
-                case criticalAction.closePort:
+                case CriticalAction.ClosePort:
                     OnclosingPortFailed(new EventArgs());
                     break;
-                case criticalAction.openPort:
+                case CriticalAction.OpenPort:
                     OnopeningPortFailed(new EventArgs());
                     break;
-                case criticalAction.configureBLE:
+                case CriticalAction.ConfigureBle:
                     OnconfiguringPortFailed(new EventArgs());
                     break;
             }
@@ -479,19 +479,19 @@ namespace SollaBex
         {
             switch (ble_criticalAction)
             {
-                case criticalAction.testDongle:
+                case CriticalAction.TestDongle:
                     if (!stopCurrentProcess)
                     {
                         OndongleTested(new EventArgs());
                     }
                     break;
-                case criticalAction.closePort:
+                case CriticalAction.ClosePort:
                     OnclosePortFinished(new EventArgs());
                     break;
-                case criticalAction.openPort:
+                case CriticalAction.OpenPort:
                     OnopenPortFinished(new EventArgs());
                     break;
-                case criticalAction.configureBLE:
+                case CriticalAction.ConfigureBle:
                     if (!stopCurrentProcess)
                     {
                         OnBLE_portConfigured(new EventArgs());
@@ -780,56 +780,56 @@ namespace SollaBex
 
         public void BLE_GetSystemInfosResponseEvent(object sender, Bluegiga.BLE.Responses.System.GetInfoEventArgs e)
         {
-            firmwareVersionCheck = fwVersion.ok;
+            firmwareVersionCheck = FirmwareVersion.Ok;
             if (e.major < 1)
             {
-                firmwareVersionCheck = fwVersion.firmware;
+                firmwareVersionCheck = FirmwareVersion.Firmware;
             }
             else if ((e.major == 1) && (e.minor < 5))
             {
-                firmwareVersionCheck = fwVersion.firmware;
+                firmwareVersionCheck = FirmwareVersion.Firmware;
             }
 
             if (e.build < 3)
             {
-                firmwareVersionCheck = fwVersion.build;
+                firmwareVersionCheck = FirmwareVersion.Build;
             }
 
             if (e.protocol_version < 1)
             {
-                firmwareVersionCheck = fwVersion.protocol;
+                firmwareVersionCheck = FirmwareVersion.Protocol;
             }
 
             if (e.hw < 3)
             {
-                firmwareVersionCheck = fwVersion.hardware;
+                firmwareVersionCheck = FirmwareVersion.Hardware;
             }
 
             if (e.patch < 0)
             {
-                firmwareVersionCheck = fwVersion.patch;
+                firmwareVersionCheck = FirmwareVersion.Patch;
             }
 
             if (e.ll_version < 3)
             {
-                firmwareVersionCheck = fwVersion.linklayer;
+                firmwareVersionCheck = FirmwareVersion.LinkLayer;
             }
 
 
             switch (firmwareVersionCheck)
             {
-                case fwVersion.build:
-                case fwVersion.firmware:
-                case fwVersion.hardware:
-                case fwVersion.linklayer:
-                case fwVersion.patch:
-                case fwVersion.protocol:
+                case FirmwareVersion.Build:
+                case FirmwareVersion.Firmware:
+                case FirmwareVersion.Hardware:
+                case FirmwareVersion.LinkLayer:
+                case FirmwareVersion.Patch:
+                case FirmwareVersion.Protocol:
                     versionOK = false;
                     break;
-                case fwVersion.ok:
+                case FirmwareVersion.Ok:
                     versionOK = true;
                     break;
-                case fwVersion.undefined:
+                case FirmwareVersion.Undefined:
                     versionOK = false;
                     break;
                 default:
@@ -838,7 +838,7 @@ namespace SollaBex
             }
 
             //Reset this nonsense :)
-            firmwareVersionCheck = fwVersion.undefined;
+            firmwareVersionCheck = FirmwareVersion.Undefined;
 
             responseReceivedSignal.Set();
         }
@@ -1265,8 +1265,8 @@ namespace SollaBex
             //When receiving a message ending with \r, we are pretty sure we have received a complet message
             if (metrologyValue.EndsWith("\r"))
             {
-                var toUserEventArgs = new newValueEventArgs();
-                toUserEventArgs.instrumentValue = metrologyValue;
+                var toUserEventArgs = new NewValueEventArgs();
+                toUserEventArgs.InstrumentValue = metrologyValue;
                 metrologyValue = "";
 
                 OnnewValue(toUserEventArgs);
@@ -1587,8 +1587,8 @@ namespace SollaBex
 
             if ((list.Count > 0) && (list.Any(a => a.SequenceEqual(metrology_UUID))))
             {
-                BT_addressToConnect ct = new BT_addressToConnect();
-                ct.BT_ConnectableAddress = e.sender;
+                BtAddressToConnect ct = new BtAddressToConnect();
+                ct.BtConnectableAddress = e.sender;
                 lock (scanLock)
                 {
                     scanningFoundMetrologyService = true;

@@ -4,13 +4,17 @@ namespace SollaBex {
     /// <summary>
     /// Carries one reading as text, unparsed, from the instrument.
     /// </summary>
-    public class newValueEventArgs : EventArgs {
-        public string instrumentValue { get; set; }
+    public class NewValueEventArgs : EventArgs {
+        public string InstrumentValue { get; set; }
     }
-    public class BT_addressToConnect : EventArgs {
+    public class BtAddressToConnect : EventArgs {
         /// <summary>
         /// Raw address bytes; the array reference is shared, not copied.
         /// </summary>
-        public byte[] BT_ConnectableAddress { get; set; }
+        public byte[] BtConnectableAddress { get; set; }
+        /// <summary>
+        /// Name the instrument advertises, or "Unknown".
+        /// </summary>
+        public string DevName { get; set; }
     }
 }

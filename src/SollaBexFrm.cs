@@ -277,6 +277,8 @@ public class SollaBexFrm : Form
 
             if (!usbPort.IsOpen) usbPort.PortName = comPort;
             BeginInvoke(new Action(() => { lbUSBPort.Text = comPort; }));
+
+            if (currentCommunication == CommunicationType.USB) UpdateCommunication(nameof(rbUSB));
         }
     }
 
@@ -1143,11 +1145,9 @@ public class SollaBexFrm : Form
             return;
         }
 
-        // ReadLine strips the newline and Trim removes trailing whitespace, so this branch runs
-        // only when the last character is '\0'.
+        // ReadLine has already removed the line's CR, so every RS line goes through CheckRsData.
         if (currentCommunication == CommunicationType.RS && data.Length > 0)
-            if (data.Last() == CARRIAGE_RETURN || data.Last() == '\n' || data.Last() == '\0')
-                data = CheckRsData(data);
+            data = CheckRsData(data);
         // CheckRsData clears serialPortAskId after handling an ID reply, so this branch only runs
         // for RS replies that are not handled there. The same text is still queued for pasting.
         if (serialPortAskId)
@@ -1555,8 +1555,8 @@ public class SollaBexFrm : Form
         {
             index = cbPortRS.Items.IndexOf(Settings.Default.LastRsComPort);
             if (index > cbPortRS.Items.Count || index < 0) index = 0;
+            cbPortRS.SelectedIndex = index;
         }
-        cbPortRS.SelectedIndex = index;
     }
 
     private void CommunicationRb_CheckedChanged(object? sender, EventArgs e)

@@ -175,10 +175,10 @@ namespace SollaBex
             // BLE manager initialisation:
             BLEDongle_manager = new BLE_manager();
             BLEDongle_manager.BLE_initialise();
-            BLEDongle_manager.newValue += new System.EventHandler<newValueEventArgs>(BLE_newValue);
+            BLEDongle_manager.newValue += new System.EventHandler<NewValueEventArgs>(BLE_newValue);
             BLEDongle_manager.connectedEvent += new System.EventHandler(BLE_deviceConnected);
             BLEDongle_manager.disconnectedEvent += new System.EventHandler(BLE_remoteDeviceDisconnected);
-            BLEDongle_manager.metrologyServiceFound += new System.EventHandler<BT_addressToConnect>(BLE_connectableAddressFound);
+            BLEDongle_manager.metrologyServiceFound += new System.EventHandler<BtAddressToConnect>(BLE_connectableAddressFound);
             BLEDongle_manager.dongleTested += new System.EventHandler(BLE_dongleTested);
             BLEDongle_manager.closePortFinished += new System.EventHandler(BLE_tryToClosePortFinished);
             BLEDongle_manager.BLE_portConfigured += new System.EventHandler(BLE_portConfigured); 
@@ -256,7 +256,7 @@ namespace SollaBex
             {
                 BLEPort_closed = false;
                 DongleBLE_communicationOK = true; 
-                BLEDongle_manager.setCriticalAction(criticalAction.configureBLE);
+                BLEDongle_manager.setCriticalAction(CriticalAction.ConfigureBle);
                 BLEDongle_manager.runMethodInSeparateThread(this.configureBLE_TRS_DTR);
             }
         }
@@ -343,7 +343,7 @@ namespace SollaBex
         {
             if (ccm != currentCommunicationMode.BLE)
             {
-                BLEDongle_manager.setCriticalAction(criticalAction.closePort);
+                BLEDongle_manager.setCriticalAction(CriticalAction.ClosePort);
                 BLEDongle_manager.runMethodInSeparateThread(this.tryToCloseBLEPort);
             }
             else 
@@ -660,7 +660,7 @@ namespace SollaBex
                 BLEPort.PortName = myUSB_devices.BLED112_portName;
                 rbBLE.BackColor = Color.LightGray;
 
-                BLEDongle_manager.setCriticalAction(criticalAction.openPort);
+                BLEDongle_manager.setCriticalAction(CriticalAction.OpenPort);
                 BLEDongle_manager.runMethodInSeparateThread(this.tryToOpenBLEPort); 
             }
             else
@@ -678,7 +678,7 @@ namespace SollaBex
                 MessageBox.Show(String.Format(@"The dongle BLE doesn't respond correctly.
                                                 Reconnect it and retry. If problem persists, call support."),
                                                 "Attention", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                BLEDongle_manager.setCriticalAction(criticalAction.closePort);
+                BLEDongle_manager.setCriticalAction(CriticalAction.ClosePort);
                 BLEDongle_manager.runMethodInSeparateThread(this.tryToCloseBLEPort);
             }
         }
@@ -751,7 +751,7 @@ namespace SollaBex
 
         private void testDongleBLE() 
         {
-            BLEDongle_manager.setCriticalAction(criticalAction.testDongle);
+            BLEDongle_manager.setCriticalAction(CriticalAction.TestDongle);
             BLEDongle_manager.runMethodInSeparateThread(BLEDongle_manager.testDongleBLE);
         }
 
@@ -767,9 +767,9 @@ namespace SollaBex
         }
 
         // event raised from BLE thread => need to cross it to UI thread:
-        public void BLE_connectableAddressFound(object sender, BT_addressToConnect e)
+        public void BLE_connectableAddressFound(object sender, BtAddressToConnect e)
         {
-            byte[] addr = e.BT_ConnectableAddress;
+            byte[] addr = e.BtConnectableAddress;
             BeginInvoke(new BT_metrologyConnectableDeviceFound(BLE_metrologyFound), addr);
         }
 
@@ -876,7 +876,7 @@ namespace SollaBex
                         Thread.Sleep(20);
                     }
 
-                    BLEDongle_manager.setCriticalAction(criticalAction.closePort);
+                    BLEDongle_manager.setCriticalAction(CriticalAction.ClosePort);
                     BLEDongle_manager.runMethodInSeparateThread(this.tryToCloseBLEPort);
                 }
                 else
@@ -1049,9 +1049,9 @@ namespace SollaBex
         /// values. In remote mode, the raw reply is kept for the result label. While an ID request
         /// is pending, the first value is taken as the ID and not pasted.
         /// </summary>
-        public void BLE_newValue(object sender, newValueEventArgs e)
+        public void BLE_newValue(object sender, NewValueEventArgs e)
         {
-            metrologyValue = e.instrumentValue;
+            metrologyValue = e.InstrumentValue;
             if (!retroCmdMode) 
             {
                 metrologyValue = metrologyValue.Trim(new Char[] { '\0', ' ', '\r', '\n' });

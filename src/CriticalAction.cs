@@ -3,12 +3,12 @@ namespace SollaBex
     /// <summary>
     /// Corrective step for the communication code to take; none means no action.
     /// </summary>
-    public enum criticalAction 
+    public enum CriticalAction 
     {
-        openPort,
-        configureBLE,
-        closePort,
-        testDongle,
-        none
+        OpenPort,
+        ConfigureBle,
+        ClosePort,
+        TestDongle,
+        None
     }
 }

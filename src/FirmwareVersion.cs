@@ -1,0 +1,17 @@
+namespace SollaBex
+{
+    /// <summary>
+    /// ok is pinned to 0. Each other value names a kind of version check.
+    /// </summary>
+    internal enum FirmwareVersion
+    {
+        Ok = 0,
+        Firmware,
+        Patch,
+        Protocol,
+        Hardware,
+        LinkLayer,
+        Build,
+        Undefined
+    }
+}

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using SollaBex;
+using Xunit;
+
+namespace SollaBex.Tests
+{
+    /// <summary>
+    /// The dongle's bytes are fed to BleDongle.Parse, as BlePortDataReceived does: Mono raises no
+    /// DataReceived.
+    /// </summary>
+    public class BleManagerTests
+    {
+        static readonly byte[] MetrologyUuid = { 0x40, 0x28, 0x05, 0x30, 0xae, 0x7d, 0x33, 0x4c, 0x0e, 0x6d, 0xaf, 0xca, 0x00, 0x50, 0xb2, 0xc1 };
+        static readonly byte[] Sender = { 1, 2, 3, 4, 5, 6 };
+
+        static BleManager NewManager()
+        {
+            var manager = new BleManager();
+            manager.BleInitialize();
+            return manager;
+        }
+
+        static void Feed(BleManager manager, bool isEvent, byte cls, byte id, params byte[] payload)
+        {
+            var header = new byte[] { (byte)((isEvent ? 0x80 : 0) | (payload.Length >> 8)), (byte)payload.Length, cls, id };
+            foreach (var b in header.Concat(payload)) manager.BleDongle.Parse(b);
+        }
+
+        static byte[] Field(byte type, params byte[] value) => new[] { (byte)(value.Length + 1), type }.Concat(value).ToArray();
+
+        static byte[] Array8(byte[] value) => new[] { (byte)value.Length }.Concat(value).ToArray();
+
+        static BtAddressToConnect Scan(params byte[][] fields)
+        {
+            var manager = NewManager();
+            BtAddressToConnect found = null;
+            manager.MetrologyServiceFound += (s, e) => found = e;
+            var data = fields.SelectMany(f => f).ToArray();
+            Feed(manager, true, 6, 0, new byte[] { 0xc0, 0x00 }.Concat(Sender).Concat(new byte[] { 1, 0xff }).Concat(Array8(data)).ToArray());
+            return found;
+        }
+
+        [Fact]
+        public void ScanResponsesOfMetrologyInstrumentsAreReported()
+        {
+            var name = Field(0x09, Encoding.ASCII.GetBytes("TDT 1"));
+
+            var four = Scan(Field(0x01, 0x06), Field(0x07, MetrologyUuid), name);
+            Assert.Equal(Sender, four.BtConnectableAddress);
+            Assert.Equal("TDT 1", four.DevName);
+
+            var five = Scan(Field(0x01, 0x05), Field(0x16, 0x00, 0x50, 0x01), name);
+            Assert.Equal(Sender, five.BtConnectableAddress);
+            Assert.Equal("TDT 1", five.DevName);
+
+            Assert.Equal("Unknown", Scan(Field(0x16, 0x00, 0x50)).DevName);
+
+            var otherUuid = (byte[])MetrologyUuid.Clone();
+            otherUuid[12] = 0x01;
+            Assert.Null(Scan(Field(0x01, 0x06), Field(0x07, otherUuid), name));
+            Assert.Null(Scan(Field(0x16, 0x0f, 0x18)));
+        }
+
+        static void PsKey(BleManager manager, ushort key, params byte[] value)
+        {
+            Feed(manager, true, 1, 0, BitConverter.GetBytes(key).Concat(Array8(value)).ToArray());
+        }
+
+        // A bonded peer and the five attribute handles, as the dongle dumps them.
+        static void DumpBondedPeer(BleManager manager)
+        {
+            PsKey(manager, 0x8082, Sender);
+            PsKey(manager, 0x8006, 0x20, 0x00);
+            PsKey(manager, 0x8007, 0x10, 0x00);
+            PsKey(manager, 0x8008, 0x30, 0x00);
+            PsKey(manager, 0x8009, 0x21, 0x00);
+            PsKey(manager, 0x800A, 0x11, 0x00);
+            PsKey(manager, 0xFFFF);
+        }
+
+        [Fact]
+        public void PsDumpEndRaisesConfigureDongleFinished()
+        {
+            var manager = NewManager();
+            var finished = 0;
+            manager.ConfigureDongleFinished += (s, e) => finished++;
+
+            PsKey(manager, 0x8082, Sender);
+            PsKey(manager, 0x8006, 0x20, 0x00);
+            Assert.Equal(0, finished);
+            PsKey(manager, 0xFFFF);
+            Assert.Equal(1, finished);
+        }
+
+        [Fact]
+        public void AttributeValuesMakeOneValueAtCarriageReturn()
+        {
+            var manager = NewManager();
+            DumpBondedPeer(manager);
+            var values = new List<string>();
+            manager.NewValue += (s, e) => values.Add(e.InstrumentValue);
+
+            Feed(manager, true, 4, 5, new byte[] { 0, 0x10, 0x00, 1 }.Concat(Array8(Encoding.ASCII.GetBytes("12.5"))).ToArray());
+            Assert.Empty(values);
+            Feed(manager, true, 4, 5, new byte[] { 0, 0x10, 0x00, 1, 1, (byte)'\r' });
+            Assert.Equal(new[] { "12.5\r" }, values);
+
+            // The instrument's echo of the notify CCC is an acknowledgement, not a value.
+            Feed(manager, true, 4, 5, new byte[] { 0, 0x21, 0x00, 1, 3, 1, 0, (byte)'\r' });
+            Assert.Single(values);
+        }
+
+        static bool FirmwareOk(ushort major, ushort minor, ushort build)
+        {
+            var manager = NewManager();
+            var payload = new[] { major, minor, (ushort)0, build, (ushort)6 }.SelectMany(BitConverter.GetBytes).Concat(new byte[] { 1, 3 }).ToArray();
+            Feed(manager, false, 0, 8, payload);
+            return manager.IsFirmwareOK();
+        }
+
+        [Fact]
+        public void GetInfoChecksTheFirmwareVersion()
+        {
+            Assert.True(FirmwareOk(1, 4, 3));
+            Assert.False(FirmwareOk(1, 3, 122));
+            Assert.False(FirmwareOk(0, 7, 122));
+            Assert.False(FirmwareOk(1, 7, 2));
+        }
+
+        [Fact]
+        public void CompletedConnectionWithoutBondIsANewInstrument()
+        {
+            var manager = NewManager();
+            var connected = 0;
+            var bonds = new List<bool>();
+            manager.NewInstrumentConnected += (s, e) => connected++;
+            manager.BondsUpdate += bonds.Add;
+
+            Feed(manager, true, 3, 0, new byte[] { 0, 0x05 }.Concat(Sender).Concat(new byte[] { 1, 0x20, 0, 0x64, 0, 0, 0, 0xff }).ToArray());
+
+            Assert.Equal(1, connected);
+            Assert.Equal(new[] { false }, bonds);
+        }
+    }
+}
