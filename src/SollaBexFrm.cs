@@ -1149,7 +1149,8 @@ public class SollaBexFrm : Form
         if (currentCommunication == CommunicationType.RS && data.Length > 0)
             data = CheckRsData(data);
         // CheckRsData clears serialPortAskId after handling an ID reply, so this branch only runs
-        // for RS replies that are not handled there. The same text is still queued for pasting.
+        // for an empty RS line, or a line of another link, while an ID request is pending. The same
+        // text is still queued for pasting.
         if (serialPortAskId)
         {
             serialPortAskId = false;

@@ -7,7 +7,7 @@ dotnet build SollaBex.Tests.csproj -nologo -v q
 export SOLLABEX_PORTS=$(mktemp)
 runner=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 set +e
-xvfb-run -a env LD_PRELOAD="$PWD/../bin/Debug/net48/ptyshim.so" mono "$runner" bin/Debug/net48/SollaBex.Tests.dll -parallel none | tee /tmp/sollabex-tests.log
+timeout 1200 xvfb-run -a env LD_PRELOAD="$PWD/../bin/Debug/net48/ptyshim.so" mono "$runner" bin/Debug/net48/SollaBex.Tests.dll -parallel none | tee /tmp/sollabex-tests.log
 status=${PIPESTATUS[0]}
 rm -f "$SOLLABEX_PORTS"
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/echo "$((\1-\3-\4)) passed, $((\2+\3)) failed, \4 skipped"/p' /tmp/sollabex-tests.log | tail -1 | bash
