@@ -1,7 +1,7 @@
 namespace SollaBex
 {
     /// <summary>
-    /// Corrective step for the communication code to take; none means no action.
+    /// Corrective step for the communication code to take; None means no action.
     /// </summary>
     public enum CriticalAction 
     {

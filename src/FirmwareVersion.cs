@@ -1,7 +1,7 @@
 namespace SollaBex
 {
     /// <summary>
-    /// ok is pinned to 0. Each other value names a kind of version check.
+    /// Ok is pinned to 0. Each other value names a kind of version check.
     /// </summary>
     internal enum FirmwareVersion
     {
