@@ -78,39 +78,30 @@ namespace SollaBex.Tests
 
         void Answer(byte cls, byte id, byte[] parameters)
         {
-            switch (cls + "." + id)
+            var command = cls + "." + id;
+            switch (command)
             {
-                case "0.1": case "1.1": case "5.1": case "5.3":
-                    Send(false, cls, id);
-                    if (cls == 1) Event(1, 0, 0xff, 0xff, 0);
-                    break;
+                case "0.1": case "1.1": case "5.1": case "5.3": Send(false, cls, id); break;
                 case "0.2": Send(false, 0, 2, 1, 2, 3, 4, 5, 6); break;
                 case "0.8": Send(false, 0, 8, U16(1, 7, 0, 147, 6).Concat(new byte[] { 1, 3 }).ToArray()); break;
                 case "5.5": Send(false, 5, 5, 0); break;
-                case "5.0": case "4.1": case "4.3": case "4.5": case "4.6": case "3.0":
-                    Send(false, cls, id, 0, 0, 0);
-                    Answered(cls + "." + id, parameters);
-                    break;
-                default:
-                    Send(false, cls, id, 0, 0, 0);
-                    if (cls == 6 && id == 2)
-                    {
-                        var name = Encoding.ASCII.GetBytes("TDT 1");
-                        var data = new byte[] { 2, 1, 6, 17, 7 }.Concat(MetrologyService).Concat(new[] { (byte)(name.Length + 1), (byte)9 }).Concat(name).ToArray();
-                        Event(6, 0, new byte[] { 0xc0, 0, 1, 2, 3, 4, 5, 6, 1, 0xff }.Concat(Array8(data)).ToArray());
-                    }
-                    else if (cls == 6 && id == 3)
-                    {
-                        Event(3, 0, new byte[] { 0, 0x05, 1, 2, 3, 4, 5, 6, 1, 0x20, 0, 0x64, 0, 0, 0, 0xff });
-                    }
-                    break;
+                default: Send(false, cls, id, 0, 0, 0); break;
             }
-        }
 
-        void Answered(string command, byte[] parameters)
-        {
+            // The events that follow the command.
             switch (command)
             {
+                case "1.1":
+                    Event(1, 0, 0xff, 0xff, 0);
+                    break;
+                case "6.2":
+                    var name = Encoding.ASCII.GetBytes("TDT 1");
+                    var data = new byte[] { 2, 1, 6, 17, 7 }.Concat(MetrologyService).Concat(new[] { (byte)(name.Length + 1), (byte)9 }).Concat(name).ToArray();
+                    Event(6, 0, new byte[] { 0xc0, 0, 1, 2, 3, 4, 5, 6, 1, 0xff }.Concat(Array8(data)).ToArray());
+                    break;
+                case "6.3":
+                    Event(3, 0, new byte[] { 0, 0x05, 1, 2, 3, 4, 5, 6, 1, 0x20, 0, 0x64, 0, 0, 0, 0xff });
+                    break;
                 case "5.0":
                     Event(3, 0, new byte[] { 0, 0x03, 1, 2, 3, 4, 5, 6, 1, 0x20, 0, 0x64, 0, 0, 0, 0 });
                     break;

@@ -72,6 +72,9 @@ namespace SollaBex.Tests
             return form;
         }
 
+        /// <summary>Keeps the paste timer stopped, so the queue of values can be read.</summary>
+        void HoldPasteTimer() => typeof(SollaBexFrm).GetField("dataTimerStarted", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
+
         /// <summary>The instrument sends, then the port's DataReceived handler runs.</summary>
         void Receive(Pty instrument, string text)
         {
@@ -95,8 +98,7 @@ namespace SollaBex.Tests
         public void UsbValuesAreQueuedForPasting()
         {
             var instrument = ShowWithUsbInstrument();
-            // Keeps the paste timer stopped, so the queue can be read.
-            typeof(SollaBexFrm).GetField("dataTimerStarted", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
+            HoldPasteTimer();
             var culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
             try
@@ -224,7 +226,7 @@ namespace SollaBex.Tests
             var port = NewPty().Listed("VID_2458&PID_0001");
             dongle = new FakeDongle(port, () => Get<BleManager>("bleManager"));
             Show(CommunicationType.BT);
-            typeof(SollaBexFrm).GetField("dataTimerStarted", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
+            HoldPasteTimer();
 
             Pump(() => Get<Label>("instrumentIdValueLbl").Text == "TDT-42", 30000);
             Assert.Equal("TDT-42", Get<Label>("instrumentIdValueLbl").Text);
