@@ -118,7 +118,9 @@ namespace SollaBex.Tests
                     Event(4, 1, new byte[] { 0, 0, 0, 0, 0 });
                     break;
                 case "4.6":
-                    if (Encoding.ASCII.GetString(parameters.Skip(4).ToArray()) == "ID?\r") AttributeValue(RemoteResponse, InstrumentId + "\r");
+                    var request = Encoding.ASCII.GetString(parameters.Skip(4).ToArray());
+                    if (request == "ID?\r") AttributeValue(RemoteResponse, InstrumentId + "\r");
+                    if (request == "MAC\r") AttributeValue(RemoteResponse, "\x01\x2a\x3b\x4c\x5d\x6e\r");
                     break;
                 case "3.0":
                     Event(3, 4, 0, 0, 0);

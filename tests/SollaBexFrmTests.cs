@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using SollaBex.Properties;
@@ -72,8 +73,23 @@ namespace SollaBex.Tests
             return form;
         }
 
-        /// <summary>Keeps the paste timer stopped, so the queue of values can be read.</summary>
-        void HoldPasteTimer() => typeof(SollaBexFrm).GetField("dataTimerStarted", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
+        /// <summary>Keeps the paste timer stopped, so the queue of values can be read; false lets the next value start it.</summary>
+        void HoldPasteTimer(bool hold = true) => typeof(SollaBexFrm).GetField("dataTimerStarted", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, hold);
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr display);
+        [DllImport("libX11.so.6")] static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+        [DllImport("libX11.so.6")] static extern int XSync(IntPtr display, bool discard);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+
+        /// <summary>Gives the X input focus to a window; IntPtr.Zero is the root window, which is the X server's.</summary>
+        static void Focus(IntPtr window)
+        {
+            var display = XOpenDisplay(IntPtr.Zero);
+            XSetInputFocus(display, window == IntPtr.Zero ? XDefaultRootWindow(display) : window, 2, IntPtr.Zero);
+            XSync(display, false);
+            XCloseDisplay(display);
+        }
 
         /// <summary>The instrument sends, then the port's DataReceived handler runs.</summary>
         void Receive(Pty instrument, string text)
@@ -115,6 +131,29 @@ namespace SollaBex.Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+        }
+
+        [Fact]
+        public void ValuesArePastedIntoTheActiveApplicationAndShownWhenTheWindowIsActive()
+        {
+            var instrument = ShowWithUsbInstrument();
+            Settings.Default.BeforePrintAction = Settings.Default.AfterPrintAction = 0;
+            Settings.Default.PrintPaste = true;
+            var separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+            var shown = Get<Label>("lbRetroCmdDataReceived");
+
+            Focus(IntPtr.Zero);
+            Clipboard.SetText("--");
+            Receive(instrument, "1.25;2.50\r\n");
+            Pump(() => Clipboard.GetText() != "--");
+            Assert.Equal("1" + separator + "25\t2" + separator + "50", Clipboard.GetText());
+            Assert.Equal("--", shown.Text);
+
+            Focus(form.Handle);
+            Receive(instrument, "3.5\r\n");
+            Pump(() => shown.Text != "--");
+            Assert.Equal("3" + separator + "5\r\n", shown.Text);
+            Assert.Equal("1" + separator + "25\t2" + separator + "50", Clipboard.GetText());
         }
 
         [Fact]
@@ -179,12 +218,17 @@ namespace SollaBex.Tests
             var instrument = NewPty();
             OpenRs(instrument, "TDT-1234");
             var command = Get<TextBox>("tbRetroCmd");
+            var shown = Get<Label>("lbRetroCmdDataReceived");
+            Get<Button>("bRetroCmdDisplay").PerformClick();
 
             command.Text = "MAC";
             Call("RetroCmdTb_KeyDown", command, new KeyEventArgs(Keys.Return));
             Assert.Equal("MAC\r", instrument.Read(4));
             Pump(() => command.Text == "");
             Assert.Equal("", command.Text);
+            Receive(instrument, "OK\r");
+            Pump(() => shown.Text != "--");
+            Assert.Equal("OK\r\n", shown.Text);
 
             foreach (var swallowed in new[] { "CFG BT PAIR", "cfg bt simple" })
             {
@@ -237,6 +281,16 @@ namespace SollaBex.Tests
             dongle.AttributeValue(FakeDongle.DataSend, "12.5\r");
             var separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             Assert.Equal(new[] { "12" + separator + "5\r\n" }, Queue);
+
+            Queue.Clear();
+            HoldPasteTimer(false);
+            Get<Button>("bRetroCmdDisplay").PerformClick();
+            var command = Get<TextBox>("tbRetroCmd");
+            command.Text = "mac";
+            Call("RetroCmdTb_KeyDown", command, new KeyEventArgs(Keys.Return));
+            var shown = Get<Label>("lbRetroCmdDataReceived");
+            Pump(() => shown.Text != "--");
+            Assert.Equal("01 2a 3b 4c 5d 6e 0d \r\n", shown.Text);
 
             Call("ToggleBondPb_OnClick", null, EventArgs.Empty);
             Pump(() => Get<bool>("isModuleBonded"));
