@@ -22,5 +22,12 @@ namespace Stubs
             catch (IOException) { }
             return new List<string>();
         }
+
+        /// <summary>The PNPDeviceID and the Name of one line; a line without a tab has no name.</summary>
+        public static (string Id, string Name) Split(string line)
+        {
+            string[] parts = line.Split('\t');
+            return (parts[0], parts.Length > 1 ? parts[1] : "");
+        }
     }
 }

@@ -91,11 +91,11 @@ namespace USBClassLibrary
             string wanted = string.Format(CultureInfo.InvariantCulture, "VID_{0:X4}&PID_{1:X4}", VID, PID);
             foreach (string line in PortList.Read(PortList.Path))
             {
-                string[] parts = line.Split('\t');
-                string[] id = parts[0].Split('\\');
+                var (deviceId, listedName) = PortList.Split(line);
+                string[] id = deviceId.Split('\\');
                 if (id.Length < 2 || !string.Equals(id[1], wanted, StringComparison.OrdinalIgnoreCase))
                     continue;
-                string name = parts.Length > 1 ? parts[1].Trim() : "";
+                string name = listedName.Trim();
                 if (getCOMPort)
                 {
                     int open = name.LastIndexOf('(');

@@ -26,12 +26,8 @@ namespace System.Management
         /// <summary>The Win32_SerialPort instance of one line of the list.</summary>
         internal static ManagementObject SerialPort(string line)
         {
-            string[] parts = line.Split('\t');
-            return new ManagementObject(new Dictionary<string, object>
-            {
-                ["PNPDeviceID"] = parts[0],
-                ["Name"] = parts.Length > 1 ? parts[1] : "",
-            });
+            var (id, name) = PortList.Split(line);
+            return new ManagementObject(new Dictionary<string, object> { ["PNPDeviceID"] = id, ["Name"] = name });
         }
     }
 

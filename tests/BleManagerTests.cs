@@ -13,7 +13,6 @@ namespace SollaBex.Tests
     /// </summary>
     public class BleManagerTests
     {
-        static readonly byte[] MetrologyUuid = { 0x40, 0x28, 0x05, 0x30, 0xae, 0x7d, 0x33, 0x4c, 0x0e, 0x6d, 0xaf, 0xca, 0x00, 0x50, 0xb2, 0xc1 };
         static readonly byte[] Sender = { 1, 2, 3, 4, 5, 6 };
 
         static BleManager NewManager()
@@ -31,15 +30,13 @@ namespace SollaBex.Tests
 
         static byte[] Field(byte type, params byte[] value) => new[] { (byte)(value.Length + 1), type }.Concat(value).ToArray();
 
-        static byte[] Array8(byte[] value) => new[] { (byte)value.Length }.Concat(value).ToArray();
-
         static BtAddressToConnect Scan(params byte[][] fields)
         {
             var manager = NewManager();
             BtAddressToConnect found = null;
             manager.MetrologyServiceFound += (s, e) => found = e;
             var data = fields.SelectMany(f => f).ToArray();
-            Feed(manager, true, 6, 0, new byte[] { 0xc0, 0x00 }.Concat(Sender).Concat(new byte[] { 1, 0xff }).Concat(Array8(data)).ToArray());
+            Feed(manager, true, 6, 0, new byte[] { 0xc0, 0x00 }.Concat(Sender).Concat(new byte[] { 1, 0xff }).Concat(FakeDongle.Array8(data)).ToArray());
             return found;
         }
 
@@ -48,7 +45,7 @@ namespace SollaBex.Tests
         {
             var name = Field(0x09, Encoding.ASCII.GetBytes("TDT 1"));
 
-            var four = Scan(Field(0x01, 0x06), Field(0x07, MetrologyUuid), name);
+            var four = Scan(Field(0x01, 0x06), Field(0x07, FakeDongle.MetrologyService), name);
             Assert.Equal(Sender, four.BtConnectableAddress);
             Assert.Equal("TDT 1", four.DevName);
 
@@ -58,7 +55,7 @@ namespace SollaBex.Tests
 
             Assert.Equal("Unknown", Scan(Field(0x16, 0x00, 0x50)).DevName);
 
-            var otherUuid = (byte[])MetrologyUuid.Clone();
+            var otherUuid = (byte[])FakeDongle.MetrologyService.Clone();
             otherUuid[12] = 0x01;
             Assert.Null(Scan(Field(0x01, 0x06), Field(0x07, otherUuid), name));
             Assert.Null(Scan(Field(0x16, 0x0f, 0x18)));
@@ -66,7 +63,7 @@ namespace SollaBex.Tests
 
         static void PsKey(BleManager manager, ushort key, params byte[] value)
         {
-            Feed(manager, true, 1, 0, BitConverter.GetBytes(key).Concat(Array8(value)).ToArray());
+            Feed(manager, true, 1, 0, BitConverter.GetBytes(key).Concat(FakeDongle.Array8(value)).ToArray());
         }
 
         // A bonded peer and the five attribute handles, as the dongle dumps them.
@@ -103,7 +100,7 @@ namespace SollaBex.Tests
             var values = new List<string>();
             manager.NewValue += (s, e) => values.Add(e.InstrumentValue);
 
-            Feed(manager, true, 4, 5, new byte[] { 0, 0x10, 0x00, 1 }.Concat(Array8(Encoding.ASCII.GetBytes("12.5"))).ToArray());
+            Feed(manager, true, 4, 5, new byte[] { 0, 0x10, 0x00, 1 }.Concat(FakeDongle.Array8(Encoding.ASCII.GetBytes("12.5"))).ToArray());
             Assert.Empty(values);
             Feed(manager, true, 4, 5, new byte[] { 0, 0x10, 0x00, 1, 1, (byte)'\r' });
             Assert.Equal(new[] { "12.5\r" }, values);

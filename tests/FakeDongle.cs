@@ -13,7 +13,7 @@ namespace SollaBex.Tests
     /// </summary>
     sealed class FakeDongle : IDisposable
     {
-        static readonly byte[] MetrologyService = { 0x40, 0x28, 0x05, 0x30, 0xae, 0x7d, 0x33, 0x4c, 0x0e, 0x6d, 0xaf, 0xca, 0x00, 0x50, 0xb2, 0xc1 };
+        internal static readonly byte[] MetrologyService = { 0x40, 0x28, 0x05, 0x30, 0xae, 0x7d, 0x33, 0x4c, 0x0e, 0x6d, 0xaf, 0xca, 0x00, 0x50, 0xb2, 0xc1 };
         public const ushort DataSend = 0x11, RemoteResponse = 0x16;
 
         readonly Pty pty;
@@ -67,7 +67,7 @@ namespace SollaBex.Tests
 
         static byte[] U16(params ushort[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
 
-        static byte[] Array8(byte[] value) => new[] { (byte)value.Length }.Concat(value).ToArray();
+        internal static byte[] Array8(byte[] value) => new[] { (byte)value.Length }.Concat(value).ToArray();
 
         static byte[] Uuid16(ushort uuid) => Array8(U16(uuid));
 

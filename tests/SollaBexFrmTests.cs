@@ -141,19 +141,20 @@ namespace SollaBex.Tests
             Settings.Default.PrintPaste = true;
             var separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             var shown = Get<Label>("lbRetroCmdDataReceived");
+            var pasted = "1" + separator + "25\t2" + separator + "50";
 
             Focus(IntPtr.Zero);
             Clipboard.SetText("--");
             Receive(instrument, "1.25;2.50\r\n");
             Pump(() => Clipboard.GetText() != "--");
-            Assert.Equal("1" + separator + "25\t2" + separator + "50", Clipboard.GetText());
+            Assert.Equal(pasted, Clipboard.GetText());
             Assert.Equal("--", shown.Text);
 
             Focus(form.Handle);
             Receive(instrument, "3.5\r\n");
             Pump(() => shown.Text != "--");
             Assert.Equal("3" + separator + "5\r\n", shown.Text);
-            Assert.Equal("1" + separator + "25\t2" + separator + "50", Clipboard.GetText());
+            Assert.Equal(pasted, Clipboard.GetText());
         }
 
         [Fact]
