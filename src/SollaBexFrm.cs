@@ -1082,7 +1082,7 @@ public class SollaBexFrm : Form
 
         if (formatMacAddress)
         {
-            metrologyValue = BleManager.ByteArrayToHexString(Encoding.ASCII.GetBytes(metrologyValue), true);
+            metrologyValue = BleManager.ByteArrayToHexString(Encoding.GetEncoding("ISO-8859-1").GetBytes(metrologyValue), true);
             formatMacAddress = false;
         }
 

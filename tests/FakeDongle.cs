@@ -74,7 +74,7 @@ namespace SollaBex.Tests
         static byte[] Uuid128(byte shortId) => Array8(MetrologyService.Select((b, i) => i == 12 ? shortId : b).ToArray());
 
         public void AttributeValue(ushort handle, string text) =>
-            Send(true, 4, 5, new byte[] { 0 }.Concat(U16(handle)).Concat(new byte[] { 1 }).Concat(Array8(Encoding.ASCII.GetBytes(text))).ToArray());
+            Send(true, 4, 5, new byte[] { 0 }.Concat(U16(handle)).Concat(new byte[] { 1 }).Concat(Array8(Encoding.GetEncoding("ISO-8859-1").GetBytes(text))).ToArray());
 
         void Answer(byte cls, byte id, byte[] parameters)
         {
@@ -120,7 +120,7 @@ namespace SollaBex.Tests
                 case "4.6":
                     var request = Encoding.ASCII.GetString(parameters.Skip(4).ToArray());
                     if (request == "ID?\r") AttributeValue(RemoteResponse, InstrumentId + "\r");
-                    if (request == "MAC\r") AttributeValue(RemoteResponse, "\x01\x2a\x3b\x4c\x5d\x6e\r");
+                    if (request == "MAC\r") AttributeValue(RemoteResponse, "\x00\x07\x80\xc1\x5d\x6e\r");
                     break;
                 case "3.0":
                     Event(3, 4, 0, 0, 0);

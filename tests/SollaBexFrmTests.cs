@@ -291,7 +291,7 @@ namespace SollaBex.Tests
             Call("RetroCmdTb_KeyDown", command, new KeyEventArgs(Keys.Return));
             var shown = Get<Label>("lbRetroCmdDataReceived");
             Pump(() => shown.Text != "--");
-            Assert.Equal("01 2a 3b 4c 5d 6e 0d \r\n", shown.Text);
+            Assert.Equal("00 07 80 c1 5d 6e 0d \r\n", shown.Text);
 
             Call("ToggleBondPb_OnClick", null, EventArgs.Empty);
             Pump(() => Get<bool>("isModuleBonded"));
