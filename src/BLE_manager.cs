@@ -510,10 +510,10 @@ namespace SollaBex
             {
                 if (serialPortDefined)
                 {
+                    updateState(STATE_FINDING_SERVICES);
                     if (BLEdongle.SendCommand(BLE_port, cmd) == 0)
                     {
                         waitForResponseSignal();
-                        updateState(STATE_FINDING_SERVICES);
                     }
                 }
             };
@@ -1129,10 +1129,10 @@ namespace SollaBex
                     {
                         if (serialPortDefined)
                         {
+                            updateState(STATE_FINDING_ATTRIBUTES);
                             if (BLEdongle.SendCommand(BLE_port, cmd) == 0)
                             {
                                 waitForResponseSignal();
-                                updateState(STATE_FINDING_ATTRIBUTES);
                             }
                         }
                     };
@@ -1281,6 +1281,7 @@ namespace SollaBex
 
                 if (BLE_port.IsOpen)
                 { 
+                    bool mutexReleased = false;
                     try
                     {
                         int num_bytes = BLE_port.BytesToRead;
@@ -1289,6 +1290,7 @@ namespace SollaBex
 
                         BLE_port.Read(data, 0, num_bytes);
                         readDataMutex.ReleaseMutex();
+                        mutexReleased = true;
 
                         for (int data_src_i = 0; data_src_i < data.Length; data_src_i++)
                         {
@@ -1297,7 +1299,7 @@ namespace SollaBex
                     }
                     catch (Exception)
                     {
-                        readDataMutex.ReleaseMutex();
+                        if (!mutexReleased) readDataMutex.ReleaseMutex();
                         MessageBox.Show("An error occurs while reading data on BLE port.\r\n" +
                                               "                              Some data may be lost. You should retry the measures.", "Attention",
                                               MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1521,7 +1523,7 @@ namespace SollaBex
         */
         public void GAPScanResponseEvent(object sender, Bluegiga.BLE.Events.GAP.ScanResponseEventArgs e)
         {
-            if ((e.packet_type & 0) != 0 && (e.packet_type & 4) != 4) return;
+            if ((e.packet_type & 2) != 0 && (e.packet_type & 4) != 4) return;
 
             if (scanningFoundMetrologyService || stopCurrentProcess) return;
 

@@ -505,7 +505,7 @@ namespace SollaBex
                     // traffic are not parsed ahead of the reply.
                     try { blePort.DiscardInBuffer(); } catch (Exception ex)
                     {
-                        MessageBox.Show(string.Format("Erreur dans le module {0}({1})", ex.StackTrace, ex.Message,
+                        MessageBox.Show(string.Format("Erreur dans le module {0}({1})\r\n{2}", ex.StackTrace, ex.Message,
                             "An error occurs with BLE communication. Try to reconnect dongle."), "Attention", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
@@ -541,17 +541,19 @@ namespace SollaBex
                 try { ReadDataMutex.WaitOne(); } catch (Exception) { }
                 if (blePort.IsOpen)
                 {
+                    var mutexReleased = false;
                     try
                     {
                         var bytesCount = blePort.BytesToRead;
                         var bytesBuffer = new byte[bytesCount];
                         blePort.Read(bytesBuffer, 0, bytesCount);
                         ReadDataMutex.ReleaseMutex();
+                        mutexReleased = true;
                         // Bytes are fed to the parser one at a time. A response split across two
                         // DataReceived calls is reassembled inside BGLib.
                         for (var i = 0; i < bytesBuffer.Length; i++) { BleDongle.Parse(bytesBuffer[i]); }
                     }
-                    catch { ReadDataMutex.Close(); MessageBox.Show(string.Format("An error occurs while reading data on BLE port. Some data may be lost. You should retry the measures."), "Attention", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+                    catch { if (!mutexReleased) { ReadDataMutex.ReleaseMutex(); } MessageBox.Show(string.Format("An error occurs while reading data on BLE port. Some data may be lost. You should retry the measures."), "Attention", MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 }
                 else
                 {
@@ -993,12 +995,13 @@ namespace SollaBex
             if (stopCurrentProcess) { return; }
 
             //waiting for initializing attribute values
+            var stopWatch = Stopwatch.StartNew();
             do
             {
-                // This loop polls every 300 ms with no time limit, until the CCC setup in
-                // AttClientProcedureCompletedEvent marks it done.
+                // This loop polls every 300 ms, until the CCC setup in
+                // AttClientProcedureCompletedEvent marks it done or the response timeout has passed.
                 Thread.Sleep(300);
-            } while (!settingAttributesDone);
+            } while (!settingAttributesDone && stopWatch.ElapsedMilliseconds < RESPONSE_TIMEOUT);
             SendRetroCommand("TDT" + '\r');
             // The flag is set after SendRetroCommand returns. The asynchronous send reads it only
             // after its own response wait, so TdtSelfIdentified is raised only once that wait
@@ -1224,7 +1227,7 @@ namespace SollaBex
             {
                 firmwareVersionCheck = FirmwareVersion.Firmware;
             }
-            else if (firmwareMajor >= 1 && firmwareMinor < 4)
+            else if (firmwareMajor == 1 && firmwareMinor < 4)
             {
                 firmwareVersionCheck = FirmwareVersion.Firmware;
             }
@@ -1711,10 +1714,10 @@ namespace SollaBex
                     {
                         if (serialPortDefined)
                         {
+                            UpdateState(STATE_FINDING_ATTRIBUTES);
                             if (BleDongle.SendCommand(blePort, cmd) == 0)
                             {
                                 WaitForResponseSignal("AttClientProcedureCompletedEvent");
-                                UpdateState(STATE_FINDING_ATTRIBUTES);
                             }
                         }
                     };
@@ -2383,10 +2386,10 @@ namespace SollaBex
             {
                 if (serialPortDefined)
                 {
+                    UpdateState(STATE_FINDING_SERVICES);
                     if (BleDongle.SendCommand(blePort, cmd) == 0)
                     {
                         WaitForResponseSignal("BleNewInstrumentConnected");
-                        UpdateState(STATE_FINDING_SERVICES);
                     }
                 }
             };
@@ -2601,13 +2604,13 @@ namespace SollaBex
             {
                 if (serialPortDefined)
                 {
-                    // The state moves to STATE_FINDING_SERVICES only after the dongle has
-                    // answered. A procedure-completed event that arrives earlier than that is
-                    // handled under the previous state.
+                    // The state moves to STATE_FINDING_SERVICES before the command is sent, so a
+                    // procedure-completed event parsed before this thread wakes from the response
+                    // wait is handled under the new state.
+                    UpdateState(STATE_FINDING_SERVICES);
                     if (BleDongle.SendCommand(blePort, cmd) == 0)
                     {
                         WaitForResponseSignal("DoServiceDiscovery");
-                        UpdateState(STATE_FINDING_SERVICES);
                         OnDiscoveringServices(new EventArgs());
                     }
                 }
@@ -2692,9 +2695,9 @@ namespace SollaBex
         private void GapScanResponseEvent(object sender, Bluegiga.BLE.Events.GAP.ScanResponseEventArgs e)
         {
             var isAMetrologyInstrument = false;
-            // This filter decides which scan packets are worth parsing. Packets it rejects return
-            // before anything is logged.
-            if ((e.packet_type & 0x00) != 0 && (e.packet_type & 0x04) != 4) { return; }
+            // This filter decides which scan packets are worth parsing: a non-connectable
+            // advertisement (packet type 2) is rejected and returns before anything is logged.
+            if ((e.packet_type & 0x02) != 0 && (e.packet_type & 0x04) != 4) { return; }
             // Once one metrology instrument has been reported, every later scan response is
             // ignored until StartScanning clears the flag. This stops the same device, or a second
             // device, from raising MetrologyServiceFound repeatedly.
@@ -2723,9 +2726,9 @@ namespace SollaBex
 
                 // The first two service-data bytes are the 16-bit service UUID in little-endian
                 // order, so 0x00, 0x50 reads as 0x5000. This is the same short value embedded in
-                // the metrology 128-bit UUID. If the field is shorter than two bytes, this
-                // indexing throws.
-                if (data[0] == 0x00 && data[1] == 0x50)
+                // the metrology 128-bit UUID. A field shorter than two bytes is not a metrology
+                // instrument's.
+                if (data.Length >= 2 && data[0] == 0x00 && data[1] == 0x50)
                 {
                     isAMetrologyInstrument = true;
                     bluetoothVersion = BluetoothVersion.Five;

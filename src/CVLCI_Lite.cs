@@ -78,7 +78,12 @@ namespace SollaBex
                 vlci_data[1] = (byte)vlci_comPort.ReadByte();
                 vlci_data[2] = (byte)vlci_comPort.ReadByte();
                 vlci_data[3] = (byte)vlci_comPort.ReadByte();
-                vlci_comPort.Read(vlci_data, 4, vlci_data[3]);
+                // Read may return fewer bytes than asked, so it is called until the whole payload
+                // has come; a timeout throws and fails the receive.
+                for (int count = 0; count < vlci_data[3];)
+                {
+                    count += vlci_comPort.Read(vlci_data, 4 + count, vlci_data[3] - count);
+                }
 
                 // Later reads on this port wait without limit until another timeout is set.
                 vlci_comPort.ReadTimeout = SerialPort.InfiniteTimeout;
@@ -156,6 +161,11 @@ namespace SollaBex
                 throw new TimeoutException();
             }
             if (VLCI_Receive() == false)
+            {
+                throw new TimeoutException();
+            }
+            // Device error replies are reported as timeouts, like transport failures.
+            if (vlci_errorcode != VLCI_NO_ERROR)
             {
                 throw new TimeoutException();
             }

@@ -65,6 +65,7 @@ public class SollaBexFrm : Form
     private const int ledTimerInterval = 400;
     private const int pastingTimerInterval = 350;
     private const int waitingLabelRefreshInterval = 330;
+    private const int responseTimeout = 6000;
 
     private static readonly Queue<string> valuesQueue = new();
     private static readonly Mutex queueMutex = new();
@@ -297,6 +298,7 @@ public class SollaBexFrm : Form
             else if (type == CommunicationType.USB && comPort == usbPort.PortName)
             {
                 usbPort = null;
+                usbCommunicationOK = false;
             }
         }
 
@@ -849,7 +851,7 @@ public class SollaBexFrm : Form
     /// <summary>
     /// The BLE port is opened if needed so the disconnect can be sent to the dongle. The calling
     /// thread then blocks, polling every 20 ms, until the GAP procedure has ended and the dongle
-    /// state is 0, before the port is closed.
+    /// state is 0, each wait ending at the response timeout, before the port is closed.
     /// </summary>
     public void DisconnectBle()
     {
@@ -881,11 +883,13 @@ public class SollaBexFrm : Form
                 }));
                 bleManager.BleSendDisconnect();
                 StopStateMessage("disconnected");
-                while (!bleManager.GapEndProcedureFinished())
+                var stopWatch = Stopwatch.StartNew();
+                while (!bleManager.GapEndProcedureFinished() && stopWatch.ElapsedMilliseconds < responseTimeout)
                 {
                     Thread.Sleep(20);
                 }
-                while (bleManager.GetDongleState() != 0)
+                stopWatch.Restart();
+                while (bleManager.GetDongleState() != 0 && stopWatch.ElapsedMilliseconds < responseTimeout)
                 {
                     Thread.Sleep(20);
                 }
@@ -1057,13 +1061,14 @@ public class SollaBexFrm : Form
 
     /// <summary>
     /// Waits until the BLE close is confirmed, since BleDongleFinished sets blePortClosed from
-    /// another thread. While blePortClosed stays false this loop does not end.
+    /// another thread, or until the response timeout has passed.
     /// </summary>
     private void SollaBexFrm_FormClosing(object? sender, FormClosingEventArgs e)
     {
         frmClosing = true;
         DisconnectAll();
-        while (!blePortClosed)
+        var stopWatch = Stopwatch.StartNew();
+        while (!blePortClosed && stopWatch.ElapsedMilliseconds < responseTimeout)
         {
             Thread.Sleep(30);
         }
@@ -1090,7 +1095,8 @@ public class SollaBexFrm : Form
         {
             bleManager.BleResetInstrumentIdAskingState();
             bleManager.StopAskingInstrumentIdTimer();
-            BeginInvoke(new Action(() => { instrumentIdValueLbl.Text = metrologyValue.Trim(); }));
+            var instrumentId = metrologyValue.Trim();
+            BeginInvoke(new Action(() => { instrumentIdValueLbl.Text = instrumentId; }));
         }
         else
         {
@@ -1108,7 +1114,7 @@ public class SollaBexFrm : Form
         }
         catch (Exception exp)
         {
-            if (exp is TimeoutException)
+            if (exp is TimeoutException || exp is System.IO.IOException || exp is UnauthorizedAccessException)
             {
                 rsPort.Close();
                 BeginInvoke(new Action(() =>
@@ -1354,7 +1360,7 @@ public class SollaBexFrm : Form
                 }
             }
         }
-        catch (StackOverflowException)
+        catch (Exception)
         {
             MessageBox.Show(
                 $"An error occurs while pasting data (too much data?). Data may be lost, retry.\r\n" +

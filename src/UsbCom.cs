@@ -102,10 +102,11 @@ namespace SollaBex
             var searcher = new ManagementClass("Win32_SerialPort");
             // Reports ports that were already present at start-up through the same DeviceInserted
             // event as live insertions.
-            foreach (ManagementObject queryObject in searcher.GetInstances())
+            var instances = searcher.GetInstances();
+            foreach (ManagementObject queryObject in instances)
             {
                 string deviceIdString = queryObject.GetPropertyValue("PNPDeviceID").ToString();
-                moduleType = GetModule(deviceIdString);
+                var moduleType = GetModule(deviceIdString);
 
                 if (moduleType == ModuleType.E1 || moduleType == ModuleType.E3 || moduleType == ModuleType.BT)
                 {
@@ -115,13 +116,16 @@ namespace SollaBex
                     DeviceInserted?.Invoke(comport, communication);
                 }
             }
+            instances.Dispose();
+            searcher.Dispose();
         }
 
         private void OnDeviceChanged(bool isInsertion, EventArrivedEventArgs e)
         {
             var instance = (ManagementBaseObject)e.NewEvent["TargetInstance"];
             string deviceId = instance.GetPropertyValue("PNPDeviceID").ToString();
-            moduleType = GetModule(deviceId);
+            // A local, as the two watchers run this on their own threads.
+            var moduleType = GetModule(deviceId);
 
             if (moduleType == ModuleType.E1 || moduleType == ModuleType.E3 || moduleType == ModuleType.BT)
             {

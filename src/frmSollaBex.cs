@@ -865,13 +865,15 @@ namespace SollaBex
                     BLEDongle_manager.BLE_disconnect();
                     stopStateMessage("disconnected");
 
-                    while (!BLEDongle_manager.gapEndProcedureFinished()) // in function actually plugged device
+                    var stopWatch = System.Diagnostics.Stopwatch.StartNew();
+                    while (!BLEDongle_manager.gapEndProcedureFinished() && stopWatch.ElapsedMilliseconds < ResponseTimeout) // in function actually plugged device
                     {
                         Thread.Sleep(20);
                     }
 
                     // let some time to diconnect itself:
-                    while (BLEDongle_manager.getDongleState() != 0)
+                    stopWatch.Restart();
+                    while (BLEDongle_manager.getDongleState() != 0 && stopWatch.ElapsedMilliseconds < ResponseTimeout)
                     {
                         Thread.Sleep(20);
                     }
@@ -1029,16 +1031,17 @@ namespace SollaBex
 
         /// <summary>
         /// disconnect starts the BLE port close on a worker thread, which sets BLEPort_closed in
-        /// BLE_tryToClosePortFinished. This loop blocks the UI thread until then, so closing waits
-        /// for the dongle. If the port was never opened, BLEPort_closed is already true and the
-        /// loop exits at once.
+        /// BLE_tryToClosePortFinished. This loop blocks the UI thread until then, or until the
+        /// response timeout has passed, so closing waits for the dongle. If the port was never
+        /// opened, BLEPort_closed is already true and the loop exits at once.
         /// </summary>
         private void frmSollaBex_FormClosing(object sender, FormClosingEventArgs e)
         {
             frmClosing = true;
             
             disconnect();
-            while (!BLEPort_closed)  
+            var stopWatch = System.Diagnostics.Stopwatch.StartNew();
+            while (!BLEPort_closed && stopWatch.ElapsedMilliseconds < ResponseTimeout)  
             {
                 Thread.Sleep(30); // to be sure that closePort has finished
             }           
@@ -1061,10 +1064,11 @@ namespace SollaBex
             {
                 BLEDongle_manager.BLE_resetInstrumentIDaskingState();
                 BLEDongle_manager.stopAskingInstrumentID_timer();
+                string instrumentID = metrologyValue;
 
                 this.BeginInvoke((Action)(() =>
                 {
-                    lbInstrumentIDValue.Text = metrologyValue;
+                    lbInstrumentIDValue.Text = instrumentID;
                 }));
 
                 return;
@@ -1092,9 +1096,9 @@ namespace SollaBex
                 }
                 catch (Exception fail)
                 {
-                    // Only a write timeout closes the port and clears the instrument labels; any
-                    // other write error is ignored and leaves the port open.
-                    if (fail is TimeoutException)
+                    // A write timeout, I/O or access error closes the port and clears the
+                    // instrument labels.
+                    if (fail is TimeoutException || fail is System.IO.IOException || fail is UnauthorizedAccessException)
                     {
                         serialPort.Close();
                         this.BeginInvoke((Action)(() =>
@@ -1212,7 +1216,7 @@ namespace SollaBex
             {
                 rbUSB.BackColor = Color.LightGray;
             }));
-            if (!frmClosing) { OnpreviousModeDisconnected(new EventArgs()); }
+            if (!frmClosing && !systemEnteringSleepMode) { OnpreviousModeDisconnected(new EventArgs()); }
         }
 
         /// <summary>
@@ -1301,7 +1305,7 @@ namespace SollaBex
                 lbInstrumentIDValue.Text = "no instrument connected";
                 reEnableButtons();
             }));
-            if (!frmClosing)
+            if (!frmClosing && !systemEnteringSleepMode)
             {
                 OnpreviousModeDisconnected(new EventArgs());
                 updateLabelsAndCombobox();
@@ -1511,12 +1515,13 @@ namespace SollaBex
 
 
         /// <summary>
-        /// After a serial error, a new BLEPort object is created. The old one is not closed here,
-        /// and handlers added to it in BLE_portConfigured are not carried over.
+        /// After a serial error, the old BLEPort is closed, with the handler added to it in
+        /// BLE_portConfigured, and a new BLEPort object is created.
         /// </summary>
         private void BLEPort_errorCatched(object sender, SerialErrorReceivedEventArgs e)
         {
-            
+            BLEPort.DataReceived -= new SerialDataReceivedEventHandler(BLEDongle_manager.BLEPort_DataReceived);
+            try { BLEPort.Close(); } catch (Exception) { }
             createBLEPort(); // create a new one
         }
         
@@ -1913,7 +1918,7 @@ namespace SollaBex
                     SendKeys.SendWait("{DOWN}");
                 }
             }
-            catch (StackOverflowException)
+            catch (Exception)
             {
                 MessageBox.Show(String.Format(@"An error occurs while pasting data (too much data?). Data may be lost, retry.
                       If problem persists, contact support."),

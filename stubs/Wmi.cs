@@ -36,12 +36,22 @@ namespace System.Management
         internal ManagementObject(Dictionary<string, object> properties) : base(properties) { }
     }
 
-    /// <summary>Serves the Win32_SerialPort class only.</summary>
-    public class ManagementClass
+    /// <summary>The instances of a class, read at once; it holds no handle to release.</summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        internal ManagementObjectCollection(IEnumerable<ManagementObject> instances) : base(instances) { }
+
+        public void Dispose() { }
+    }
+
+    /// <summary>Serves the Win32_SerialPort class only; it holds no handle to release.</summary>
+    public class ManagementClass : IDisposable
     {
         public ManagementClass(string path) { }
 
-        public IEnumerable<ManagementObject> GetInstances() => PortList.Read(PortList.Path).Select(ManagementBaseObject.SerialPort).ToList();
+        public ManagementObjectCollection GetInstances() => new ManagementObjectCollection(PortList.Read(PortList.Path).Select(ManagementBaseObject.SerialPort));
+
+        public void Dispose() { }
     }
 
     public class WqlEventQuery

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 using SollaBex;
 using Xunit;
 
@@ -54,6 +57,7 @@ namespace SollaBex.Tests
             Assert.Equal("TDT 1", five.DevName);
 
             Assert.Equal("Unknown", Scan(Field(0x16, 0x00, 0x50)).DevName);
+            Assert.Null(Scan(Field(0x16, 0x00)));
 
             var otherUuid = (byte[])FakeDongle.MetrologyService.Clone();
             otherUuid[12] = 0x01;
@@ -108,6 +112,77 @@ namespace SollaBex.Tests
             // The instrument's echo of the notify CCC is an acknowledgement, not a value.
             Feed(manager, true, 4, 5, new byte[] { 0, 0x21, 0x00, 1, 3, 1, 0, (byte)'\r' });
             Assert.Single(values);
+        }
+
+        /// <summary>
+        /// The dongle sends a packet on the port, then the port's handler runs on a thread of its
+        /// own, as the port's event would; an error box that it shows is closed, as a user would.
+        /// </summary>
+        static bool Receive(SerialDataReceivedEventHandler read, Pty dongle, byte[] packet)
+        {
+            dongle.Write(packet);
+            Thread.Sleep(50);
+            var reader = new Thread(() => read(null, null));
+            reader.Start();
+            for (var i = 0; i < 100 && reader.IsAlive; i++)
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Attention");
+                if (box != null && box.IsHandleCreated) box.BeginInvoke(new Action(box.Close));
+                Thread.Sleep(50);
+            }
+            return !reader.IsAlive;
+        }
+
+        [Fact]
+        public void AReadWhoseParsingFailsLeavesTheNextReadsWorking()
+        {
+            using (var dongle = new Pty())
+            using (var port = new SerialPort(dongle.Name, 115200))
+            {
+                port.Open();
+                var manager = NewManager();
+                manager.SetPort(port);
+                DumpBondedPeer(manager);
+                var values = new List<string>();
+                manager.NewValue += (s, e) =>
+                {
+                    values.Add(e.InstrumentValue);
+                    if (values.Count == 1) throw new InvalidOperationException();
+                };
+
+                foreach (var text in new[] { "1\r", "2\r" })
+                {
+                    var packet = new byte[] { 0x80, (byte)(5 + text.Length), 4, 5, 0, 0x10, 0x00, 1 }.Concat(FakeDongle.Array8(Encoding.ASCII.GetBytes(text)));
+                    Assert.True(Receive(manager.BlePortDataReceived, dongle, packet.ToArray()));
+                }
+                Assert.Equal(new[] { "1\r", "2\r" }, values);
+            }
+        }
+
+        [Fact]
+        public void TheOlderManagerShowsAFailedParsingAndGoesOnReading()
+        {
+            using (var dongle = new Pty())
+            using (var port = new SerialPort(dongle.Name, 115200))
+            {
+                port.Open();
+                var manager = new BLE_manager();
+                manager.defineSerialPort(port);
+                var hellos = 0;
+                manager.BLEdongle.BLEResponseSystemHello += (s, e) => { if (++hellos == 1) throw new InvalidOperationException(); };
+
+                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, new byte[] { 0, 0, 0, 1 }));
+                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, new byte[] { 0, 0, 0, 1 }));
+                Assert.Equal(2, hellos);
+            }
+        }
+
+        [Fact]
+        public void IdentifyingEndsAtTheResponseTimeoutWhenTheAttributesAreNeverSetUp()
+        {
+            var identify = new Thread(NewManager().BleIdentifyTdt);
+            identify.Start();
+            Assert.True(identify.Join(10000));
         }
 
         static bool FirmwareOk(ushort major, ushort minor, ushort build)

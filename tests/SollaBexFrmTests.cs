@@ -184,6 +184,14 @@ namespace SollaBex.Tests
             Assert.False(port.IsOpen);
             Call("OnPowerChange", null, new Microsoft.Win32.PowerModeChangedEventArgs(Microsoft.Win32.PowerModes.Resume));
             Assert.True(port.IsOpen);
+
+            // USB used, then RS chosen, then the USB instrument unplugged: suspending closes RS.
+            Get<RadioButton>("rbRS").Checked = true;
+            OpenRs(NewPty(), "TDT-1234");
+            File.WriteAllText(Environment.GetEnvironmentVariable("SOLLABEX_PORTS"), "");
+            Pump(() => Get<System.IO.Ports.SerialPort>("usbPort") == null, 8000);
+            Call("OnPowerChange", null, new Microsoft.Win32.PowerModeChangedEventArgs(Microsoft.Win32.PowerModes.Suspend));
+            Assert.False(Get<System.IO.Ports.SerialPort>("rsPort").IsOpen);
         }
 
         /// <summary>Picks the port in the RS list, as a user would, and answers the ID request.</summary>
@@ -279,9 +287,17 @@ namespace SollaBex.Tests
             Assert.Equal(port.Name, Get<Label>("lbBLEPort").Text);
             Assert.Equal(Color.LightGreen, Get<RadioButton>("rbBLE").BackColor);
 
+            // A value that comes right after the ID reply is queued; the label keeps the ID.
+            var manager = Get<BleManager>("bleManager");
+            dongle.InstrumentId = "TDT-43";
+            manager.BleGetInstrumentId();
+            for (var i = 0; i < 100 && manager.BleGetInstrumentIdAskingState(); i++) Thread.Sleep(20);
+            Thread.Sleep(100);
             dongle.AttributeValue(FakeDongle.DataSend, "12.5\r");
             var separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             Assert.Equal(new[] { "12" + separator + "5\r\n" }, Queue);
+            Pump(() => false, 200);
+            Assert.Equal("TDT-43", Get<Label>("instrumentIdValueLbl").Text);
 
             Queue.Clear();
             HoldPasteTimer(false);
@@ -297,6 +313,14 @@ namespace SollaBex.Tests
             Pump(() => Get<bool>("isModuleBonded"));
             Assert.Contains("5.0", dongle.Commands);
             Assert.True(Get<bool>("isModuleBonded"));
+
+            // The dongle stops answering: closing the window still ends.
+            dongle.Dispose();
+            dongle = null;
+            var closing = new Thread(() => Call("SollaBexFrm_FormClosing", null, null));
+            closing.Start();
+            Pump(() => !closing.IsAlive, 60000);
+            Assert.False(closing.IsAlive);
         }
     }
 }
