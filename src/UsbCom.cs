@@ -25,8 +25,6 @@ namespace SollaBex
         const uint BLE_DONGLE_VID = 0x2458;
         const uint BLE_DONGLE_PID = 0x0001;
 
-        private ModuleType moduleType;
-
         /// <summary>
         /// For an ID such as "USB\VID_0483&amp;PID_5740\..." this yields vid 0x0483 and pid 0x5740.
         /// A missing part or non-hex text returns false with both set to zero.

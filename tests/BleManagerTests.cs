@@ -25,10 +25,12 @@ namespace SollaBex.Tests
             return manager;
         }
 
+        static byte[] Packet(bool isEvent, byte cls, byte id, params byte[] payload) =>
+            new byte[] { (byte)((isEvent ? 0x80 : 0) | (payload.Length >> 8)), (byte)payload.Length, cls, id }.Concat(payload).ToArray();
+
         static void Feed(BleManager manager, bool isEvent, byte cls, byte id, params byte[] payload)
         {
-            var header = new byte[] { (byte)((isEvent ? 0x80 : 0) | (payload.Length >> 8)), (byte)payload.Length, cls, id };
-            foreach (var b in header.Concat(payload)) manager.BleDongle.Parse(b);
+            foreach (var b in Packet(isEvent, cls, id, payload)) manager.BleDongle.Parse(b);
         }
 
         static byte[] Field(byte type, params byte[] value) => new[] { (byte)(value.Length + 1), type }.Concat(value).ToArray();
@@ -152,8 +154,8 @@ namespace SollaBex.Tests
 
                 foreach (var text in new[] { "1\r", "2\r" })
                 {
-                    var packet = new byte[] { 0x80, (byte)(5 + text.Length), 4, 5, 0, 0x10, 0x00, 1 }.Concat(FakeDongle.Array8(Encoding.ASCII.GetBytes(text)));
-                    Assert.True(Receive(manager.BlePortDataReceived, dongle, packet.ToArray()));
+                    var value = new byte[] { 0, 0x10, 0x00, 1 }.Concat(FakeDongle.Array8(Encoding.ASCII.GetBytes(text))).ToArray();
+                    Assert.True(Receive(manager.BlePortDataReceived, dongle, Packet(true, 4, 5, value)));
                 }
                 Assert.Equal(new[] { "1\r", "2\r" }, values);
             }
@@ -171,8 +173,8 @@ namespace SollaBex.Tests
                 var hellos = 0;
                 manager.BLEdongle.BLEResponseSystemHello += (s, e) => { if (++hellos == 1) throw new InvalidOperationException(); };
 
-                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, new byte[] { 0, 0, 0, 1 }));
-                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, new byte[] { 0, 0, 0, 1 }));
+                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, Packet(false, 0, 1)));
+                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, Packet(false, 0, 1)));
                 Assert.Equal(2, hellos);
             }
         }
