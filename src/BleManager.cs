@@ -952,13 +952,13 @@ namespace SollaBex
         /// </summary>
         /// <param name="ba"></param>
         /// <returns></returns>
-        public static string ByteArrayToHexString(byte[] ba, bool reverse = true)
+        public static string ByteArrayToHexString(byte[] ba, bool keepOrder = true)
         {
-            // With reverse=true the bytes are reversed twice and printed in their original order.
-            // With reverse=false they are printed reversed. For example, {0x01, 0x02} gives "01 02
+            // With keepOrder=true the bytes are reversed twice and printed in their original order.
+            // With keepOrder=false they are printed reversed. For example, {0x01, 0x02} gives "01 02
             // " or "02 01 ".
             var hex = new StringBuilder(ba.Length * 2);
-            if (reverse)
+            if (keepOrder)
             {
                 ba = ba.Reverse().ToArray();
             }
@@ -1510,7 +1510,7 @@ namespace SollaBex
             WriteLogFile(string.Format("ble_evt_attclient_group_found: connection={0}, start={1}, end={2}, uuid=[ {3}]" + Environment.NewLine,
                 e.connection, e.start, e.end, ByteArrayToHexString(e.uuid, false)));
             // The group UUID arrives little-endian, which is the byte order the
-            // metrologyUuidRevert array is stored in. The log call passes reverse=false, so that
+            // metrologyUuidRevert array is stored in. The log call passes keepOrder=false, so that
             // line prints the bytes in the opposite order.
             if (e.uuid.SequenceEqual(metrologyUuidRevert))
             {
@@ -2028,12 +2028,12 @@ namespace SollaBex
         private void Ble_PsKeysReady(object sender, EventArgs e)
         {
             PeerMetrologyDevice deviceRecorded;
-            for (ushort key = 0x0000; key < psKeys.Count; key++)
+            for (ushort index = 0x0000; index < psKeys.Count; index++)
             {
-                var remoteDeviceAddress = psKeys[key].Value;
+                var remoteDeviceAddress = psKeys[index].Value;
                 // A low byte of 130 (0x82) selects the key that holds a bonded peer's address. One
                 // peer entry is added for each such key.
-                if (psKeys[key].Key % 256 == 130)
+                if (psKeys[index].Key % 256 == 130)
                 {
                     deviceRecorded = new PeerMetrologyDevice { MacAddress = remoteDeviceAddress, DeviceName = "unknown", FriendlyName = "unknown" };
 
@@ -2240,7 +2240,7 @@ namespace SollaBex
                 {
                     case CriticalAction.OpenPort:
                         SetCriticalAction(CriticalAction.ConfigureBle);
-                        RunMethodInSeparateThread(ConfigureBleTrsDtr);
+                        RunMethodInSeparateThread(ConfigureBleRtsDtr);
                         break;
                     case CriticalAction.ConfigureBle:
                         if (blePort == null || !blePort.IsOpen) { return; }
@@ -2296,11 +2296,11 @@ namespace SollaBex
             }
         }
 
-        private void ConfigureBleTrsDtr()
+        private void ConfigureBleRtsDtr()
         {
             //RTS is required to system works with BLE driver
             configurePortCounter = 0;
-            var counterIsNotNull = false;
+            var attemptFailed = false;
             while (configurePortCounter < numberMaxOfTry)
             {
                 try
@@ -2315,13 +2315,13 @@ namespace SollaBex
                 catch (Exception)
                 {
                     configurePortCounter++;
-                    counterIsNotNull = true;
+                    attemptFailed = true;
                     if(configurePortCounter == numberMaxOfTry) { MessageBox.Show(String.Format("An error occurs while configuring dongle BLE. Try to reconnect. If problem persists, contact support."), "Attention",
                     MessageBoxButtons.OK, MessageBoxIcon.Stop); }
                 } 
                 finally
                 {
-                    if (counterIsNotNull) { counterIsNotNull = false; }
+                    if (attemptFailed) { attemptFailed = false; }
                     else { configurePortCounter = numberMaxOfTry; } //Exit loop if port is configured
                 }
                 

@@ -840,12 +840,12 @@ public class SollaBexFrm : Form
             {
                 waitingTimer.Start();
             }));
-            AsyncCallback ab = delegate { };
+            AsyncCallback callback = delegate { };
             AsyncCallback tryToConnectToBle = delegate
             {
                 bleManager.StartScanning();
             };
-            tryToConnectToBle.BeginInvoke(null, ab, this);
+            tryToConnectToBle.BeginInvoke(null, callback, this);
         }
     }
     /// <summary>
@@ -1419,8 +1419,8 @@ public class SollaBexFrm : Form
         IntPtr activatedHandle = GetForegroundWindow();
         if (activatedHandle == IntPtr.Zero) return false;
         GetWindowThreadProcessId(activatedHandle, out var activeProcId);
-        Process getProcessId = Process.GetProcessById(activeProcId);
-        return getProcessId.ProcessName.Equals("excel", StringComparison.CurrentCultureIgnoreCase);
+        Process activeProcess = Process.GetProcessById(activeProcId);
+        return activeProcess.ProcessName.Equals("excel", StringComparison.CurrentCultureIgnoreCase);
     }
     /// <summary>
     /// Runs on a timer thread while holding queueMutex; the whole queue is drained in one batch and

@@ -23,10 +23,10 @@ namespace SollaBex {
         /// A struct cannot declare a parameterless constructor here, so new USBdevicesPlugged()
         /// skips these defaults and leaves the port names null instead of "".
         /// </summary>
-        public USBdevicesPlugged(Boolean val1 = false, Boolean val2 = false, Boolean val3 = false, String E1_port = "", String E3_port = "", String BLED112_port = "") {
-            this.isE1plugged = val1;
-            this.isE3plugged = val2;
-            this.isBLED112plugged = val3;
+        public USBdevicesPlugged(Boolean E1_plugged = false, Boolean E3_plugged = false, Boolean BLED112_plugged = false, String E1_port = "", String E3_port = "", String BLED112_port = "") {
+            this.isE1plugged = E1_plugged;
+            this.isE3plugged = E3_plugged;
+            this.isBLED112plugged = BLED112_plugged;
             this.E1_portName = E1_port;
             this.E3_portName = E3_port;
             this.BLED112_portName = BLED112_port;

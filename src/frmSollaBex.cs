@@ -1810,8 +1810,8 @@ namespace SollaBex
             byte[] buff = new byte[2];
             buff[0] = 0xEF;
             buff[1] = 0xBF;
-            string DefaultException = System.Text.Encoding.UTF8.GetString(buff);
-            data = data.Replace(DefaultException, "°");
+            string utf8Degre = System.Text.Encoding.UTF8.GetString(buff);
+            data = data.Replace(utf8Degre, "°");
 
             string decimalSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             data = data.Replace(".", decimalSeparator);
