@@ -714,7 +714,7 @@ namespace SollaBex
         {
             if (!this.verifyConnectionParams())
             {
-                byte[] cmd = BLEdongle.BLECommandConnectionUpdate(bleConnection_handle, (UInt16)32, (UInt16)52, 0, (UInt16)100);    // 100ms
+                byte[] cmd = BLEdongle.BLECommandConnectionUpdate(bleConnection_handle, 32, 52, 0, 100);    // 100ms
 
                 if (serialPortDefined)
                 {
@@ -760,7 +760,7 @@ namespace SollaBex
             if (stopCurrentProcess) return;
             if (app_state != STATE_CONNECTING)
             {
-                byte[] cmd = BLEdongle.BLECommandGAPConnectDirect(new_addr, (byte)1, (ushort)60, (ushort)76, (ushort)100, (byte)0);
+                byte[] cmd = BLEdongle.BLECommandGAPConnectDirect(new_addr, 1, 60, 76, 100, 0);
                 writeLogFile(String.Format("BLE_sendConnectDirectRequest\n=> TX ({0}) [ {1}]", cmd.Length, ByteArrayToHexString(cmd)) + Environment.NewLine);
                 if (serialPortDefined)
                 {
@@ -1423,7 +1423,7 @@ namespace SollaBex
                     scanningFoundMetrologyService = false;
                 }
 
-                byte[] cmd = BLEdongle.BLECommandGAPSetScanParameters((UInt16)separateThreadTimeout, (UInt16)separateThreadTimeout, (byte)(0x01));
+                byte[] cmd = BLEdongle.BLECommandGAPSetScanParameters(separateThreadTimeout, separateThreadTimeout, 0x01);
 
                 writeLogFile(String.Format("=> TX ({0}) [ {1}]", cmd.Length, ByteArrayToHexString(cmd)) + Environment.NewLine);
 
@@ -1436,7 +1436,7 @@ namespace SollaBex
 
                         if (setScanParametersOK)
                         {
-                            cmd = BLEdongle.BLECommandGAPDiscover((byte)GAP_DISCOVER_GENERIC);
+                            cmd = BLEdongle.BLECommandGAPDiscover(GAP_DISCOVER_GENERIC);
 
                             writeLogFile(String.Format("=> TX ({0}) [ {1}]", cmd.Length, ByteArrayToHexString(cmd)) + Environment.NewLine);
 

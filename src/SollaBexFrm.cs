@@ -450,7 +450,7 @@ public class SollaBexFrm : Form
         {
             // The RS path asks for the instrument ID right after opening; the reply is recognised
             // through serialPortAskId.
-            if (((currentPort.IsOpen)) && currentCommunication != CommunicationType.BT)
+            if (currentPort.IsOpen && currentCommunication != CommunicationType.BT)
             {
                 currentPort.DataReceived += CurrentPort_DataReceived;
 
@@ -747,7 +747,7 @@ public class SollaBexFrm : Form
     /// </summary>
     private void Ble_InstrumentIdTimeout(object? sender, EventArgs e)
     {
-        if ((askingIdCounter) >= 10)
+        if (askingIdCounter >= 10)
         {
             BeginInvoke(new Action(() => { instrumentIdValueLbl.Text = "unknown ID"; }));
             askingIdCounter = 0;
@@ -1568,7 +1568,7 @@ public class SollaBexFrm : Form
 
     private void CommunicationRb_CheckedChanged(object? sender, EventArgs e)
     {
-        var rb = ((RadioButton)sender);
+        var rb = (RadioButton)sender;
         if (rb.Checked) UpdateCommunication(rb.Name);
     }
 
