@@ -900,7 +900,7 @@ namespace SollaBex
         public void BLE_GAPsetMode()
         {
             if (stopCurrentProcess) return;
-            byte[] cmd = BLEdongle.BLECommandGAPSetMode((byte)0, (byte)0);
+            byte[] cmd = BLEdongle.BLECommandGAPSetMode(GAP_NON_DISCOVERABLE, GAP_NON_CONNECTABLE);
 
             writeLogFile(String.Format("BLE_GAPsetMode" + Environment.NewLine));
 
@@ -1027,7 +1027,7 @@ namespace SollaBex
             writeLogFile(String.Format("ble_evt_disconnected: connection={0}, reason={1}" +
                 Environment.NewLine, e.connection, e.reason));
 
-            updateState(0);
+            updateState(STATE_STANDBY);
             disconnectEventReceived.Set();
             OndisconnectedEvent(new EventArgs());
         }

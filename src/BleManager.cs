@@ -890,7 +890,7 @@ namespace SollaBex
                 // The arguments are: address type 1 (random), interval range 0x60–0x75 (96 × 1.25
                 // = 120 ms to 117 × 1.25 = 146.25 ms), supervision timeout 0x64 (1 s), and latency
                 // 0.
-                var cmd = BleDongle.BLECommandGAPConnectDirect(new_addr, 1, 0x60, 0x75, 0x64, 0);
+                var cmd = BleDongle.BLECommandGAPConnectDirect(new_addr, GAP_ADDRESS_TYPE_RANDOM, 0x60, 0x75, 0x64, 0);
                 WriteLogFile("BleSendDirectConnectRequest\n=> TX (" + cmd.Length + ") [ " + ByteArrayToHexString(cmd) + "]" + Environment.NewLine);
                 if (serialPortDefined)
                 {
@@ -1304,7 +1304,7 @@ namespace SollaBex
             {
                 // The first stored peer is always the target. Here the supervision timeout is 0x20
                 // (320 ms) instead of the 1 s used by the other connect calls.
-                var cmd = BleDongle.BLECommandGAPConnectDirect(listPeerDevices.ElementAt(0).MacAddress, 1, 0x60, 0x75, 0x20, 0);
+                var cmd = BleDongle.BLECommandGAPConnectDirect(listPeerDevices.ElementAt(0).MacAddress, GAP_ADDRESS_TYPE_RANDOM, 0x60, 0x75, 0x20, 0);
                 if (serialPortDefined)
                 {
                     AsyncCallback sendCallback = r =>
@@ -2102,7 +2102,7 @@ namespace SollaBex
                 // whitelist setup as failed.
                 switch (e.result)
                 {
-                    case 0x23A:
+                    case CONTROLLER_IS_BUSY:
                         smWhitelistOK = false;
                         break;
 
