@@ -1473,8 +1473,7 @@ namespace SollaBex
             if (stopCurrentProcess) return;
             lock (retroCommandLock)
             {
-                byte[] data_rec = Encoding.ASCII.GetBytes(data);
-                byte[] cmd = BLEdongle.BLECommandATTClientWriteCommand(bleConnection_handle, att_handle_remoteReq, data_rec); // pour retro commands
+                byte[] cmd = BLEdongle.BLECommandATTClientWriteCommand(bleConnection_handle, att_handle_remoteReq, Encoding.ASCII.GetBytes(data)); // pour retro commands
 
                 if (serialPortDefined)
                 {

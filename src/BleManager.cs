@@ -521,7 +521,7 @@ namespace SollaBex
                             }
                         }
                     };
-                    AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+                    AsyncCallback callback = syncState => { };
                     sendCallback.BeginInvoke(null, callback, null);
                 }
             }
@@ -595,7 +595,7 @@ namespace SollaBex
                                 OnScanParamtersSet(new EventArgs());
                             }
                         };
-                        AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+                        AsyncCallback callback = syncState => { };
                         sendCallback.BeginInvoke(null, callback, null);
                     }
                 }
@@ -1069,8 +1069,7 @@ namespace SollaBex
         /// </summary>
         private void BleGetBondsResponseEvent(object sender, Bluegiga.BLE.Responses.SM.GetBondsEventArgs e)
         {
-            var bonds = e.bonds;
-            numberOfBonds = bonds;
+            numberOfBonds = e.bonds;
             responseReceivedSignal.Set();
         }
 
@@ -1315,7 +1314,7 @@ namespace SollaBex
                             UpdateState(STATE_CONNECTING);
                         }
                     };
-                    AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+                    AsyncCallback callback = syncState => { };
                     sendCallback.BeginInvoke(null, callback, null);
                 }
             }
@@ -1481,7 +1480,7 @@ namespace SollaBex
                         {
                             DeleteAllBonds();
                         };
-                        AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+                        AsyncCallback callback = syncState => { };
                         sendCallback.BeginInvoke(null, callback, null);
                     }
                     moduleBonded = false;
@@ -1721,7 +1720,7 @@ namespace SollaBex
                             }
                         }
                     };
-                    AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+                    AsyncCallback callback = syncState => { };
                     sendCallback.BeginInvoke(null, callback, null);
                 }
                 else
@@ -1750,7 +1749,7 @@ namespace SollaBex
                             }
                         }
                     };
-                    AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+                    AsyncCallback callback = syncState => { };
                     sendCallback.BeginInvoke(null, callback, null);
 
                     // The pause gives the first write time to complete before the second write is
@@ -1777,7 +1776,7 @@ namespace SollaBex
                             }
                         }
                     };
-                    AsyncCallback newCallback = syncState => { var syncResult = syncState.IsCompleted; };
+                    AsyncCallback newCallback = syncState => { };
                     newSendCallback.BeginInvoke(null, newCallback, null);
 
                     Thread.Sleep(1000);
@@ -1977,7 +1976,7 @@ namespace SollaBex
                         }
                     }
                 };
-                AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+                AsyncCallback callback = syncState => { };
                 sendCallback.BeginInvoke(null, callback, null);                
             }
             else if(e.result == BONDING_FAIL_EVENT)
@@ -2393,7 +2392,7 @@ namespace SollaBex
                     }
                 }
             };
-            AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+            AsyncCallback callback = syncState => { };
             sendCallback.BeginInvoke(null, callback, null);
         }
 
@@ -2460,7 +2459,7 @@ namespace SollaBex
                         }
                     }
                 };
-                AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+                AsyncCallback callback = syncState => { };
 
                 sendCallback.BeginInvoke(null, callback, this);
             }
@@ -2548,7 +2547,7 @@ namespace SollaBex
             {
                 BleSendDisconnect();
             };
-            AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+            AsyncCallback callback = syncState => { };
             sendCallback.BeginInvoke(null, callback, null);
         }
 
@@ -2615,7 +2614,7 @@ namespace SollaBex
                     }
                 }
             };
-            AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+            AsyncCallback callback = syncState => { };
             sendCallback.BeginInvoke(null, callback, null);
         }
 
@@ -2664,7 +2663,7 @@ namespace SollaBex
                                 UpdateState(STATE_SCANNING);
                             }
                         };
-                        AsyncCallback callback = syncState => { var syncResult = syncState.IsCompleted; };
+                        AsyncCallback callback = syncState => { };
                         sendCallback.BeginInvoke(null, callback, null);
                     }
                 }

@@ -62,8 +62,7 @@ namespace SollaBex
 
         private void PrintPasterChkBx_CheckedChanged(object sender, EventArgs e)
         {
-            bool isChecked = (sender as CheckBox).Checked;
-            Properties.Settings.Default.PrintPaste = isChecked;
+            Properties.Settings.Default.PrintPaste = (sender as CheckBox).Checked;
             Properties.Settings.Default.Save();
         }
     }

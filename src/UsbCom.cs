@@ -152,8 +152,7 @@ namespace SollaBex
         private static string GetComPort(string nameString)
         {
             string[] parts = nameString.Split('(');
-            string comport = parts[1].Remove(parts[1].Length - 1, 1);
-            return comport;
+            return parts[1].Remove(parts[1].Length - 1, 1);
         }
     }
 }

@@ -183,7 +183,7 @@ namespace SollaBex
             BLEDongle_manager.closePortFinished += new System.EventHandler(BLE_tryToClosePortFinished);
             BLEDongle_manager.BLE_portConfigured += new System.EventHandler(BLE_portConfigured); 
             BLEDongle_manager.openPortFinished += new System.EventHandler(BLE_tryToOpenPortFinished);
-            BLEDongle_manager.testingDongleFailed += new System.EventHandler(BLE_testingDongleFailed); ;
+            BLEDongle_manager.testingDongleFailed += new System.EventHandler(BLE_testingDongleFailed);
             BLEDongle_manager.openingPortFailed += new System.EventHandler(BLE_openingPortFailed);
             BLEDongle_manager.closingPortFailed += new System.EventHandler(BLE_closingPortFailed);
             BLEDongle_manager.configuringPortFailed += new System.EventHandler(BLE_configurationFailed);
@@ -769,8 +769,7 @@ namespace SollaBex
         // event raised from BLE thread => need to cross it to UI thread:
         public void BLE_connectableAddressFound(object sender, BtAddressToConnect e)
         {
-            byte[] addr = e.BtConnectableAddress;
-            BeginInvoke(new BT_metrologyConnectableDeviceFound(BLE_metrologyFound), addr);
+            BeginInvoke(new BT_metrologyConnectableDeviceFound(BLE_metrologyFound), e.BtConnectableAddress);
         }
 
         /// <summary>
@@ -1152,7 +1151,7 @@ namespace SollaBex
         /// </summary>
         private void checkRS_value(object sender, EventArgs e)
         {
-            string RSdata = serialData.Trim(new Char[] { '\0', ' ', '\r', '\n' }); ;
+            string RSdata = serialData.Trim(new Char[] { '\0', ' ', '\r', '\n' });
             List<char> lc = RSdata.ToList();
             lc.RemoveAll(c => c == ' ');
             RSdata = new string(lc.ToArray());
