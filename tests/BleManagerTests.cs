@@ -25,12 +25,9 @@ namespace SollaBex.Tests
             return manager;
         }
 
-        static byte[] Packet(bool isEvent, byte cls, byte id, params byte[] payload) =>
-            new byte[] { (byte)((isEvent ? 0x80 : 0) | (payload.Length >> 8)), (byte)payload.Length, cls, id }.Concat(payload).ToArray();
-
         static void Feed(BleManager manager, bool isEvent, byte cls, byte id, params byte[] payload)
         {
-            foreach (var b in Packet(isEvent, cls, id, payload)) manager.BleDongle.Parse(b);
+            foreach (var b in FakeDongle.Packet(isEvent, cls, id, payload)) manager.BleDongle.Parse(b);
         }
 
         static byte[] Field(byte type, params byte[] value) => new[] { (byte)(value.Length + 1), type }.Concat(value).ToArray();
@@ -155,7 +152,7 @@ namespace SollaBex.Tests
                 foreach (var text in new[] { "1\r", "2\r" })
                 {
                     var value = new byte[] { 0, 0x10, 0x00, 1 }.Concat(FakeDongle.Array8(Encoding.ASCII.GetBytes(text))).ToArray();
-                    Assert.True(Receive(manager.BlePortDataReceived, dongle, Packet(true, 4, 5, value)));
+                    Assert.True(Receive(manager.BlePortDataReceived, dongle, FakeDongle.Packet(true, 4, 5, value)));
                 }
                 Assert.Equal(new[] { "1\r", "2\r" }, values);
             }
@@ -173,8 +170,8 @@ namespace SollaBex.Tests
                 var hellos = 0;
                 manager.BLEdongle.BLEResponseSystemHello += (s, e) => { if (++hellos == 1) throw new InvalidOperationException(); };
 
-                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, Packet(false, 0, 1)));
-                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, Packet(false, 0, 1)));
+                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, FakeDongle.Packet(false, 0, 1)));
+                Assert.True(Receive(manager.BLEPort_DataReceived, dongle, FakeDongle.Packet(false, 0, 1)));
                 Assert.Equal(2, hellos);
             }
         }

@@ -53,10 +53,14 @@ namespace SollaBex.Tests
         /// <summary>Sends one BGAPI message to the program and lets BleManager read it.</summary>
         public void Send(bool isEvent, byte cls, byte id, params byte[] payload)
         {
-            pty.Write(new byte[] { (byte)(isEvent ? 0x80 : 0), (byte)payload.Length, cls, id }.Concat(payload).ToArray());
+            pty.Write(Packet(isEvent, cls, id, payload));
             Thread.Sleep(50);
             manager().BlePortDataReceived(null, null);
         }
+
+        /// <summary>A BGAPI message: the four header bytes, then the payload.</summary>
+        internal static byte[] Packet(bool isEvent, byte cls, byte id, params byte[] payload) =>
+            new byte[] { (byte)((isEvent ? 0x80 : 0) | (payload.Length >> 8)), (byte)payload.Length, cls, id }.Concat(payload).ToArray();
 
         void Event(byte cls, byte id, params byte[] payload)
         {
